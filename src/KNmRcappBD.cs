@@ -62,11 +62,10 @@ namespace KNmRcappBD
             }
             catch (TimeoutException e)
             {
-                // A timeout is handled like a lost connection: reconnect, log in again and retry
-                // once.
+                // The server may still apply the delta after the timeout, so it is not sent again:
+                // reconnect, log in again and report the timeout to the caller.
                 InicializaServer();
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return result != null ? result : System.DBNull.Value;
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -623,7 +622,9 @@ namespace KNmRcappBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call builds a fresh channel. The previous channel is not closed here.
+            // Each call builds a fresh channel. The previous one, faulted or not, is aborted.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IKNmRcappWCF>(valueA, valueB).Channel;
         }
 

@@ -2,8 +2,11 @@ using KNmRcappBD;
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace KNmRcappBD.Tests
@@ -214,6 +217,20 @@ namespace KNmRcappBD.Tests
             string error;
             Assert.Equal(2, app.EjecutarSQL(new object[] { "SELECT * FROM Reconexion" }, out datos, out error));
             Assert.Equal("Usuario o clave vacios", Assert.Throws<COMException>(() => rechazado.Progreso(new object[] { "p" }, out datos, out error)).Message);
+        }
+
+        [Fact]
+        public void AS_ApplyUpdates_no_reenvia_el_delta_tras_un_timeout()
+        {
+            KNmRcapp app = Conectar();
+            ((IClientChannel)typeof(KNmRcapp).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app)).OperationTimeout = TimeSpan.FromSeconds(1);
+            object proveedores = typeof(KNmRcappServer.KNmRcappServer).GetField("proveedores", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            ManualResetEvent bloqueado = new ManualResetEvent(false);
+            // The server is held past the client's timeout, then applies the delta it received.
+            Task lento = Task.Run(() => { lock (proveedores) { bloqueado.Set(); Thread.Sleep(2000); } });
+            bloqueado.WaitOne();
+            Assert.StartsWith("System.TimeoutException", Assert.Throws<COMException>(() => Cargar(app, "Lento")).Message);
+            lento.Wait();
         }
     }
 }
