@@ -34,8 +34,8 @@ namespace KNmRcappBD
         /// These are kept so InicializaServer can build a new channel to the same server after a
         /// failure.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -609,7 +609,7 @@ namespace KNmRcappBD
         {
             // Set_Appserver must run first, because it replaces the channel that the login call
             // below uses.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // Reconnect and log in again with the inputs stored by the last ProgramLogin call. A
             // result of 1 is treated as a failed login and surfaces the server's text as a COM
             // error. Before any login, g_data_in is null, so the cast inside ProgramLogin fails
@@ -620,8 +620,8 @@ namespace KNmRcappBD
 
         public void Set_Appserver(string valueA, string valueB)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = valueA;
+            g_puerto = valueB;
             // Each call builds a fresh channel. The previous one, faulted or not, is aborted.
             if (com != null)
                 ((IClientChannel)com).Abort();
