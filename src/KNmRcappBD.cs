@@ -83,7 +83,7 @@ namespace KNmRcappBD
             object[] p;
             // The service expects an object[]. A single non-array value is wrapped as a
             // one-element array, so a scalar X is sent as { X }.
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 p = (object[])Params;
             else
             {
@@ -418,8 +418,7 @@ namespace KNmRcappBD
             try
             {
                 object[] pIn = (object[])pDataIN;
-                int rs = com.GenerarRMT(pIn);
-                return rs;
+                return com.GenerarRMT(pIn);
             }
             catch (FaultException fe)
             {
