@@ -12,7 +12,7 @@ using Xunit;
 namespace KNmRcappBD.Tests
 {
     /// <summary>
-    /// Each job of KNmRcapp against the stand-in server, opened in this process on a port of its own.
+    /// The calls of KNmRcapp against the stand-in server, opened in this process on a port of its own.
     /// </summary>
     public class KNmRcappTests : IDisposable
     {
